@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+
+namespace NorveNor.Server.Models;
+
+/// <summary>
+/// Server status response.
+/// </summary>
+public sealed record ServerStatusResponse(
+    string Status,
+    int QueuedJobs,
+    string DataDirectory,
+    string SegmentDatabasePath,
+    string FFmpegVersion,
+    bool FFmpegValid,
+    string? KodiVfsUrl = null,
+    bool KodiVfsConnected = false,
+    bool IsScanning = false,
+    string? CurrentFile = null,
+    string? CurrentStage = null,
+    int? FileIndex = null,
+    int? TotalFiles = null);
+
+/// <summary>
+/// Scan directory request.
+/// </summary>
+public sealed record ScanRequest(
+    string? Path = null,
+    bool ExportEdl = false);
+
+/// <summary>
+/// Stop scanner response.
+/// </summary>
+public sealed record StopScanResponse(string Message, bool Stopped);
+
+/// <summary>
+/// Server logs response.
+/// </summary>
+public sealed record ServerLogsResponse(
+    IReadOnlyList<string> Lines,
+    int TotalLines,
+    string LogPath);
+
+/// <summary>
+/// Scan a specific media item.
+/// </summary>
+public sealed record ScanItemRequest(
+    string Path,
+    string? Series = null,
+    int? Season = null,
+    int? Episode = null,
+    string? Title = null,
+    bool ExportEdl = false,
+    bool Wait = true);
