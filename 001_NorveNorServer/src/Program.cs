@@ -146,19 +146,19 @@ public class Program
             var snapshot = tracker.GetSnapshot(queue.QueuedCount);
 
             return Results.Ok(new ServerStatusResponse(
-                QueueStatus: queue.Status,
-                QueueLength: queue.QueuedCount,
+                Status: queue.Status,
+                QueuedJobs: queue.QueuedCount,
                 DataDirectory: storage.DataDirectory,
-                DatabasePath: storage.SegmentDatabasePath,
-                FfmpegVersion: version,
-                FfmpegValid: isValid,
-                KodiBaseUrl: kodi.BaseUrl,
-                KodiOnline: kodiOnline,
+                SegmentDatabasePath: storage.SegmentDatabasePath,
+                FFmpegVersion: version,
+                FFmpegValid: isValid,
+                KodiVfsUrl: kodi.BaseUrl,
+                KodiVfsConnected: kodiOnline,
                 IsScanning: snapshot.IsScanning,
-                CurrentScannedFile: snapshot.CurrentFile,
+                CurrentFile: snapshot.CurrentFile,
                 CurrentStage: snapshot.CurrentStage,
-                CurrentFileIndex: snapshot.FileIndex,
-                CurrentTotalFiles: snapshot.TotalFiles
+                FileIndex: snapshot.FileIndex,
+                TotalFiles: snapshot.TotalFiles
             ));
         });
 
@@ -298,38 +298,39 @@ public class Program
             var parsedEpisode = new ParsedEpisodeInfo(itemPath, series, season, episode, title);
             fileIndex.Register(parsedEpisode);
 
-            if (request.Wait)
+            // Find sibling episodes in the same directory to provide volume context for chromaprint comparison
+            // Path.GetDirectoryName would collapse the "//" of a network URL.
+            var itemDir = itemPath.Contains("://") ? itemPath.Substring(0, itemPath.LastIndexOf('/')) : Path.GetDirectoryName(itemPath);
+            if (string.IsNullOrEmpty(itemDir) && itemPath.Contains('/'))
             {
-                // Find sibling episodes in the same directory to provide volume context for chromaprint comparison
-                var itemDir = Path.GetDirectoryName(itemPath);
-                if (string.IsNullOrEmpty(itemDir) && itemPath.Contains('/'))
-                {
-                    itemDir = itemPath.Substring(0, itemPath.LastIndexOf('/'));
-                }
+                itemDir = itemPath.Substring(0, itemPath.LastIndexOf('/'));
+            }
 
-                IReadOnlyList<ParsedEpisodeInfo> batch = [parsedEpisode];
-                if (!string.IsNullOrEmpty(itemDir))
+            IReadOnlyList<ParsedEpisodeInfo> batch = [parsedEpisode];
+            if (!string.IsNullOrEmpty(itemDir))
+            {
+                try
                 {
-                    try
+                    var siblings = await scanner.ScanDirectoryAsync(itemDir, ct).ConfigureAwait(false);
+                    var seasonSiblings = siblings
+                        .Where(e => e.SeriesName.Equals(series, StringComparison.OrdinalIgnoreCase) &&
+                                    e.SeasonNumber == season)
+                        .ToList();
+
+                    if (seasonSiblings.Count > 1)
                     {
-                        var siblings = await scanner.ScanDirectoryAsync(itemDir, ct).ConfigureAwait(false);
-                        var seasonSiblings = siblings
-                            .Where(e => e.SeriesName.Equals(series, StringComparison.OrdinalIgnoreCase) &&
-                                        e.SeasonNumber == season)
-                            .ToList();
-
-                        if (seasonSiblings.Count > 1)
+                        batch = seasonSiblings;
+                        foreach (var sib in seasonSiblings)
                         {
-                            batch = seasonSiblings;
-                            foreach (var sib in seasonSiblings)
-                            {
-                                fileIndex.Register(sib);
-                            }
+                            fileIndex.Register(sib);
                         }
                     }
-                    catch { }
                 }
+                catch { }
+            }
 
+            if (request.Wait)
+            {
                 await analyzer.AnalyzeSeasonAsync(batch, request.ExportEdl, ct).ConfigureAwait(false);
 
                 var itemId = ItemIdGenerator.FromPath(itemPath);
@@ -352,7 +353,7 @@ public class Program
                 ));
             }
 
-            queue.Enqueue(itemPath, request.ExportEdl);
+            queue.Enqueue(itemPath, request.ExportEdl, batch);
 
             return Results.Accepted("/api/scan/status", new ScanItemResponse(
                 Path: itemPath,

@@ -95,8 +95,11 @@ public sealed class AnalysisQueue : BackgroundService
         }
     }
 
-    /// <summary>Enqueues a directory for scanning and intro detection.</summary>
-    public void Enqueue(string folderPath, bool exportEdl = false)
+    /// <summary>
+    /// Enqueues a directory for scanning and intro detection, or, with <paramref name="episodes"/>,
+    /// those episodes of one season in place of the directory scan.
+    /// </summary>
+    public void Enqueue(string folderPath, bool exportEdl = false, IReadOnlyList<ParsedEpisodeInfo>? episodes = null)
     {
         lock (_lock)
         {
@@ -105,7 +108,7 @@ public sealed class AnalysisQueue : BackgroundService
             _queuedCount++;
         }
 
-        _channel.Writer.TryWrite(new ScanJob(folderPath, exportEdl));
+        _channel.Writer.TryWrite(new ScanJob(folderPath, exportEdl, episodes));
         _logger.LogInformation("Enqueued scan for {Path}", folderPath);
     }
 
@@ -187,7 +190,7 @@ public sealed class AnalysisQueue : BackgroundService
                 _progressTracker.StartScan(job.FolderPath);
 
                 // 1. Scan directory
-                var episodes = await _scanner.ScanDirectoryAsync(job.FolderPath, jobCts.Token).ConfigureAwait(false);
+                var episodes = job.Episodes ?? await _scanner.ScanDirectoryAsync(job.FolderPath, jobCts.Token).ConfigureAwait(false);
                 foreach (var ep in episodes)
                 {
                     _fileIndex.Register(ep);
@@ -245,6 +248,6 @@ public sealed class AnalysisQueue : BackgroundService
         _logger.LogInformation("NorveNor background analysis service stopped");
     }
 
-    /// <summary>Represents a directory scan job.</summary>
-    private sealed record ScanJob(string FolderPath, bool ExportEdl);
+    /// <summary>Represents a directory scan job, or a season's given episodes.</summary>
+    private sealed record ScanJob(string FolderPath, bool ExportEdl, IReadOnlyList<ParsedEpisodeInfo>? Episodes);
 }

@@ -121,11 +121,11 @@ public sealed class ServerConfigStore
                             prop.SetValue(Current, val.GetBoolean());
                         }
                     }
-                    else if (prop.PropertyType == typeof(int) && val.TryGetInt32(out var i))
+                    else if (prop.PropertyType == typeof(int) && val.ValueKind == JsonValueKind.Number && val.TryGetInt32(out var i))
                     {
                         prop.SetValue(Current, i);
                     }
-                    else if (prop.PropertyType == typeof(double) && val.TryGetDouble(out var d))
+                    else if (prop.PropertyType == typeof(double) && val.ValueKind == JsonValueKind.Number && val.TryGetDouble(out var d))
                     {
                         prop.SetValue(Current, d);
                     }
@@ -137,7 +137,7 @@ public sealed class ServerConfigStore
             }
 
             // Array properties
-            if (TryGetArrayProperty(root, "seriesExclusions", out var seriesExcl))
+            if (TryGetArrayProperty(root, "SeriesExclusions", out var seriesExcl))
             {
                 // Sending an array replaces the whole list; an empty array clears it, and leaving
                 // the key out keeps the current list.
@@ -151,7 +151,7 @@ public sealed class ServerConfigStore
                 }
             }
 
-            if (TryGetArrayProperty(root, "movieExclusions", out var movieExcl))
+            if (TryGetArrayProperty(root, "MovieExclusions", out var movieExcl))
             {
                 Current.MovieExclusions.Clear();
                 foreach (var item in movieExcl.EnumerateArray())
@@ -163,7 +163,7 @@ public sealed class ServerConfigStore
                 }
             }
 
-            if (TryGetArrayProperty(root, "pathExclusions", out var pathExcl))
+            if (TryGetArrayProperty(root, "PathExclusions", out var pathExcl))
             {
                 Current.PathExclusions.Clear();
                 foreach (var item in pathExcl.EnumerateArray())
@@ -175,34 +175,8 @@ public sealed class ServerConfigStore
                 }
             }
 
-            // ScanSources
-            if (TryGetArrayProperty(root, "scanSources", out var sources))
-            {
-                // Sources without a usable path are dropped; every other field falls back to a
-                // default, and contentType defaults to "tvshows".
-                Current.ScanSources.Clear();
-                foreach (var item in sources.EnumerateArray())
-                {
-                    if (item.ValueKind == JsonValueKind.Object)
-                    {
-                        var name = item.TryGetProperty("name", out var nProp) ? (nProp.GetString() ?? string.Empty) : string.Empty;
-                        var path = item.TryGetProperty("path", out var pProp) ? (pProp.GetString() ?? string.Empty) : string.Empty;
-                        // GetBoolean throws when "enabled" or either Kodi flag is present but not
-                        // a JSON boolean; that aborts the update before Save, but values already
-                        // set above stay in memory.
-                        var enabled = item.TryGetProperty("enabled", out var eProp) && eProp.GetBoolean();
-                        var ctype = item.TryGetProperty("contentType", out var cProp) ? (cProp.GetString() ?? "tvshows") : "tvshows";
-                        var isKodi = (item.TryGetProperty("isKodiSource", out var kProp) && kProp.GetBoolean()) ||
-                                     (item.TryGetProperty("isKodi", out var kAlt) && kAlt.GetBoolean());
-
-                        if (!string.IsNullOrWhiteSpace(path))
-                        {
-                            Current.ScanSources.Add(new Data.ScanSource(name, path, enabled, ctype, isKodi));
-                        }
-                    }
-                }
-            }
-
+            // ScanSources are managed through the sources endpoints; a posted copy is ignored so
+            // that saving settings never undoes a source change.
             Save();
         }
     }

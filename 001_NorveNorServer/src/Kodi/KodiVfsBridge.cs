@@ -180,9 +180,9 @@ public sealed class KodiVfsBridge : IDisposable
 
     private async Task<IReadOnlyList<ParsedEpisodeInfo>> QueryLibraryEpisodesAsync(string folderPath, CancellationToken cancellationToken)
     {
-        // Only trailing '/' is trimmed, so the "startswith" filter also matches sibling folders
-        // that share the prefix, such as "Series" and "Series2".
-        var normalizedPath = folderPath.TrimEnd('/');
+        // The folder ends in exactly one '/', so the "startswith" filter does not also match
+        // sibling folders that share the prefix, such as "Series" and "Series2".
+        var normalizedPath = folderPath.TrimEnd('/') + "/";
 
         var rpcRequestPayload = new
         {
@@ -525,7 +525,7 @@ public sealed class KodiVfsBridge : IDisposable
                 Path: path,
                 Enabled: false,
                 ContentType: resolvedContentType,
-                Discovered: true));
+                IsKodiSource: true));
         }
 
         _logger.LogInformation("Discovered {Count} media sources from Kodi (default disabled)", mapped.Count);
@@ -591,9 +591,8 @@ public sealed class KodiVfsBridge : IDisposable
                 var files = System.IO.Directory.GetFiles(folder, "MyVideos*.db");
                 if (files.Length > 0)
                 {
-                    // Files are ordered by full path text, so the last name in ordinal order
-                    // counts as newest; a single-digit suffix would sort after a two-digit one.
-                    return files.OrderByDescending(f => f).First();
+                    // The database with the highest version number is the newest.
+                    return files.OrderByDescending(f => int.TryParse(Path.GetFileNameWithoutExtension(f).AsSpan("MyVideos".Length), out var version) ? version : -1).First();
                 }
             }
         }

@@ -51,3 +51,52 @@ public sealed record ScanItemRequest(
     string? Title = null,
     bool ExportEdl = false,
     bool Wait = true);
+
+/// <summary>
+/// Library statistics response.
+/// </summary>
+public sealed record ServerStatsResponse(
+    int TotalSeries,
+    int TotalEpisodes,
+    int TotalSegments,
+    int IntroCount,
+    int CreditsCount,
+    int RecapCount,
+    int PreviewCount,
+    double TotalSkippedSeconds,
+    string FormattedSkippedTime);
+
+/// <summary>
+/// Result of a single media item scan.
+/// </summary>
+public sealed record ScanItemResponse(
+    string Path,
+    string Series,
+    int Season,
+    int Episode,
+    IReadOnlyList<SegmentResponse> Segments,
+    string Message);
+
+/// <summary>
+/// Add or update a scan source.
+/// </summary>
+public sealed record ScanSourceRequest(
+    string Path,
+    string? Name = null,
+    bool? Enabled = null,
+    string? ContentType = null);
+
+/// <summary>
+/// Scan sources to merge into the configuration.
+/// </summary>
+public sealed record SyncSourcesRequest(IReadOnlyList<ScanSourceRequest>? Sources);
+
+/// <summary>
+/// Kodi add-on playback actions and path prefixes.
+/// </summary>
+public sealed record KodiSettingsDto(
+    string? IntroAction,
+    string? CreditsAction,
+    int CreditsPromptDuration,
+    string? PathPrefixClient,
+    string? PathPrefixServer);

@@ -39,7 +39,7 @@ public sealed class MediaFileIndex
 
     /// <summary>
     /// Metadata is tried before the path, so a caller giving both gets the series/season/episode
-    /// match even if the path points elsewhere.
+    /// match even if the path points elsewhere; on a metadata miss the path is looked up.
     /// </summary>
     public bool TryResolve(string? path, string? series, int? season, int? episode, out Guid itemId)
     {
@@ -51,10 +51,13 @@ public sealed class MediaFileIndex
                 return true;
             }
 
-            // Unknown episodes still resolve, to the same id FromSeriesSeasonEpisode would give;
-            // this branch never returns false.
-            itemId = ItemIdGenerator.FromSeriesSeasonEpisode(series, season.Value, episode.Value);
-            return true;
+            // Unknown episodes without a path still resolve, to the same id FromSeriesSeasonEpisode
+            // would give; with a path, the path lookup below decides.
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                itemId = ItemIdGenerator.FromSeriesSeasonEpisode(series, season.Value, episode.Value);
+                return true;
+            }
         }
 
         if (!string.IsNullOrWhiteSpace(path))
