@@ -120,8 +120,13 @@ public class AnalysisJobTests
         var skipped = TestMedia.MakeSeason(Path.Combine(media, "Skipped"), "Skipped", 2);
         var kept = TestMedia.MakeSeason(Path.Combine(media, "Kept"), "Kept", 2);
         await using var server = await StartedProcess.StartServerAsync(TestMedia.TempDir());
-        await server.PostJsonAsync("/api/config", new { seriesExclusions = new[] { "skipped" }, scanIntroduction = false });
+        await server.PostJsonAsync("/api/config", new { seriesExclusions = new[] { "skipped" } });
+        await server.PostJsonAsync("/api/scan", new { path = media });
+        await server.WaitIdleAsync();
+        Assert.Equal(["Intro", "Credits"], ByType(await server.GetJsonAsync(SegmentsUrl(kept[1]))).Keys);
 
+        // The intro stored under the earlier settings is not served after the rescan.
+        await server.PostJsonAsync("/api/config", new { scanIntroduction = false });
         await server.PostJsonAsync("/api/scan", new { path = media });
         await server.WaitIdleAsync();
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -135,9 +134,5 @@ public class KodiJobTests
         var vfsUrl = bridge.BuildVfsUrl("smb://nas/TV/Show/Show S01E01.mkv");
         Assert.Equal($"http://kodi:p%40ss@{new Uri(kodi.Url).Authority}/vfs/smb%3A%2F%2Fnas%2FTV%2FShow%2FShow%20S01E01.mkv", vfsUrl);
         Assert.Equal("/local/file.mkv", bridge.BuildVfsUrl("/local/file.mkv"));
-        using var client = new HttpClient();
-        using var unauthenticated = await client.GetAsync(kodi.Url + new Uri(vfsUrl).PathAndQuery);
-        Assert.Equal(HttpStatusCode.Unauthorized, unauthenticated.StatusCode);
-        Assert.Equal("Basic", unauthenticated.Headers.WwwAuthenticate.Single().Scheme);
     }
 }

@@ -38,6 +38,9 @@ public class ServerJobTests
         Assert.Equal(Path.Combine(dataDir, "db", "norvenor.db"), status.GetProperty("segmentDatabasePath").GetString());
         Assert.False(status.GetProperty("kodiVfsConnected").GetBoolean());
         Assert.Equal("Idle", status.GetProperty("status").GetString());
+
+        await using var missingFFmpeg = await StartedProcess.StartServerAsync(TestMedia.TempDir(), extraArgs: ["--ffmpeg-path", Path.Combine(dataDir, "ffmpeg")]);
+        Assert.False((await missingFFmpeg.GetJsonAsync("/api/status")).GetProperty("fFmpegValid").GetBoolean());
     }
 
     [Fact]

@@ -23,7 +23,7 @@ public sealed class StartedProcess : IAsyncDisposable
     public HttpClient Client { get; }
 
     /// <summary>Starts the server as its users do, on a data dir, with Kodi at <paramref name="kodiUrl"/>.</summary>
-    public static Task<StartedProcess> StartServerAsync(string dataDir, string? kodiUrl = null, string kodiUser = "kodi", string kodiPass = "kodi", string? home = null)
+    public static Task<StartedProcess> StartServerAsync(string dataDir, string? kodiUrl = null, string kodiUser = "kodi", string kodiPass = "kodi", string? home = null, params string[] extraArgs)
     {
         var port = FreePort();
         var env = new Dictionary<string, string>
@@ -34,7 +34,7 @@ public sealed class StartedProcess : IAsyncDisposable
             ["NORVENOR_KODI_PASS"] = kodiPass,
             ["HOME"] = home ?? dataDir,
         };
-        return StartAsync("NorveNor.Server.dll", ["--data-dir", dataDir, "--urls", $"http://127.0.0.1:{port}"], env, port, "/health");
+        return StartAsync("NorveNor.Server.dll", ["--data-dir", dataDir, "--urls", $"http://127.0.0.1:{port}", .. extraArgs], env, port, "/health");
     }
 
     /// <summary>Starts the Kodi stand-in with its sources ("name|url|folder|type").</summary>
