@@ -5,8 +5,6 @@ namespace NorveNor.Server.Tests;
 /// <summary>The scan, item, stop, segments and stats jobs, through the started server and FFmpeg.</summary>
 public class AnalysisJobTests
 {
-    private static string SegmentsUrl(string path) => "/api/segments?path=" + Uri.EscapeDataString(path);
-
     private static Dictionary<string, (double Start, double End, string Source)> ByType(JsonElement segments)
         => segments.EnumerateArray().ToDictionary(
             s => s.GetProperty("type").GetString()!,
@@ -34,7 +32,7 @@ public class AnalysisJobTests
         Assert.Contains(stages, s => s.StartsWith("Show S01E", StringComparison.Ordinal));
         foreach (var episode in episodes)
         {
-            var segments = ByType(await server.GetJsonAsync(SegmentsUrl(episode)));
+            var segments = ByType(await server.GetJsonAsync(StartedProcess.SegmentsUrl(episode)));
             Assert.InRange(segments["Intro"].Start, 0, 1);
             Assert.InRange(segments["Intro"].End, 17, 21);
             Assert.Equal("Chromaprint", segments["Intro"].Source);
@@ -92,7 +90,7 @@ public class AnalysisJobTests
         var queued = await server.PostJsonAsync("/api/scan/item", new { path = season[0], wait = false });
         Assert.Equal("Analysis enqueued.", queued.GetProperty("message").GetString());
         await server.WaitIdleAsync();
-        Assert.Contains("Intro", ByType(await server.GetJsonAsync(SegmentsUrl(season[0]))).Keys);
+        Assert.Contains("Intro", ByType(await server.GetJsonAsync(StartedProcess.SegmentsUrl(season[0]))).Keys);
     }
 
     [Fact]
@@ -123,15 +121,15 @@ public class AnalysisJobTests
         await server.PostJsonAsync("/api/config", new { seriesExclusions = new[] { "skipped" } });
         await server.PostJsonAsync("/api/scan", new { path = media });
         await server.WaitIdleAsync();
-        Assert.Equal(["Intro", "Credits"], ByType(await server.GetJsonAsync(SegmentsUrl(kept[1]))).Keys);
+        Assert.Equal(["Intro", "Credits"], ByType(await server.GetJsonAsync(StartedProcess.SegmentsUrl(kept[1]))).Keys);
 
         // The intro stored under the earlier settings is not served after the rescan.
         await server.PostJsonAsync("/api/config", new { scanIntroduction = false });
         await server.PostJsonAsync("/api/scan", new { path = media });
         await server.WaitIdleAsync();
 
-        Assert.Equal(0, (await server.GetJsonAsync(SegmentsUrl(skipped[0]))).GetArrayLength());
-        Assert.Equal(["Credits"], ByType(await server.GetJsonAsync(SegmentsUrl(kept[1]))).Keys);
+        Assert.Equal(0, (await server.GetJsonAsync(StartedProcess.SegmentsUrl(skipped[0]))).GetArrayLength());
+        Assert.Equal(["Credits"], ByType(await server.GetJsonAsync(StartedProcess.SegmentsUrl(kept[1]))).Keys);
     }
 
     [Fact]

@@ -10,8 +10,6 @@ namespace NorveNor.Server.Tests;
 /// <summary>The Kodi bridge against the Kodi stand-in, and the server's Kodi jobs.</summary>
 public class KodiJobTests
 {
-    private static string SegmentsUrl(string path) => "/api/segments?path=" + Uri.EscapeDataString(path);
-
     /// <summary>A TV source with a scraped show and an unscraped folder, and a movie source.</summary>
     private static async Task<StartedProcess> StartKodiWithMediaAsync()
     {
@@ -63,17 +61,17 @@ public class KodiJobTests
         // The library lists the scraped show; the unscraped folder is left to a scan of its own.
         await server.PostJsonAsync("/api/scan", new { path = "smb://nas/TV" });
         await server.WaitIdleAsync();
-        var scraped = await server.GetJsonAsync(SegmentsUrl("smb://nas/TV/Show/Season 1/Show S01E02.mkv"));
+        var scraped = await server.GetJsonAsync(StartedProcess.SegmentsUrl("smb://nas/TV/Show/Season 1/Show S01E02.mkv"));
         Assert.Equal(["Intro", "Credits"], scraped.EnumerateArray().Select(s => s.GetProperty("type").GetString()));
-        Assert.Equal(0, (await server.GetJsonAsync(SegmentsUrl("smb://nas/TV/Other/Season 1/02.mkv"))).GetArrayLength());
+        Assert.Equal(0, (await server.GetJsonAsync(StartedProcess.SegmentsUrl("smb://nas/TV/Other/Season 1/02.mkv"))).GetArrayLength());
 
         // A folder with no library episodes is crawled.
         await server.PostJsonAsync("/api/scan", new { path = "smb://nas/TV/Other" });
         await server.WaitIdleAsync();
-        Assert.Equal(2, (await server.GetJsonAsync(SegmentsUrl("smb://nas/TV/Other/Season 1/02.mkv"))).GetArrayLength());
+        Assert.Equal(2, (await server.GetJsonAsync(StartedProcess.SegmentsUrl("smb://nas/TV/Other/Season 1/02.mkv"))).GetArrayLength());
 
         await server.PostJsonAsync("/api/kodi/settings", new { pathPrefixClient = "nfs://client/tv/", pathPrefixServer = "smb://nas/TV/" });
-        Assert.Equal(2, (await server.GetJsonAsync(SegmentsUrl("nfs://client/tv/Show/Season 1/Show S01E01.mkv"))).GetArrayLength());
+        Assert.Equal(2, (await server.GetJsonAsync(StartedProcess.SegmentsUrl("nfs://client/tv/Show/Season 1/Show S01E01.mkv"))).GetArrayLength());
     }
 
     [Fact]

@@ -50,6 +50,9 @@ public sealed class StartedProcess : IAsyncDisposable
         return StartAsync("KodiStub.dll", args, new Dictionary<string, string>(), port, null);
     }
 
+    /// <summary>The segments query of a media path.</summary>
+    public static string SegmentsUrl(string path) => "/api/segments?path=" + Uri.EscapeDataString(path);
+
     public async Task<JsonElement> GetJsonAsync(string path) => await Client.GetFromJsonAsync<JsonElement>(path);
 
     public async Task<JsonElement> PostJsonAsync(string path, object body)
@@ -59,17 +62,24 @@ public sealed class StartedProcess : IAsyncDisposable
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    /// <summary>Waits until the queue is empty and no scan runs.</summary>
+    /// <summary>
+    /// Waits until the queue is empty and no scan runs, seen twice in a row: a job taken from the
+    /// queue counts as neither for a moment before its scan starts.
+    /// </summary>
     public async Task WaitIdleAsync()
     {
         var deadline = DateTime.UtcNow.AddMinutes(2);
+        var idleSeen = false;
         while (DateTime.UtcNow < deadline)
         {
             var status = await GetJsonAsync("/api/scan/status");
-            if (!status.GetProperty("isScanning").GetBoolean() && status.GetProperty("queuedJobs").GetInt32() == 0)
+            var idle = !status.GetProperty("isScanning").GetBoolean() && status.GetProperty("queuedJobs").GetInt32() == 0;
+            if (idle && idleSeen)
             {
                 return;
             }
+
+            idleSeen = idle;
 
             await Task.Delay(200);
         }
