@@ -182,6 +182,11 @@ public sealed class AnalysisQueue : BackgroundService
             lock (_lock)
             {
                 _activeJobCts = jobCts;
+                // A stop that came between the dequeue and this point found no source to cancel.
+                if (!_isScanning)
+                {
+                    jobCts.Cancel();
+                }
             }
 
             try

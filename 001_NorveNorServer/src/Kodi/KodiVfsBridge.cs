@@ -233,7 +233,7 @@ public sealed class KodiVfsBridge : IDisposable
                 return parsedList;
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Failed to query Kodi VideoLibrary for {Path}", folderPath);
         }
@@ -243,9 +243,9 @@ public sealed class KodiVfsBridge : IDisposable
 
     private async Task CrawlDirectoryAsync(string directoryPath, MediaScanner scanner, List<ParsedEpisodeInfo> accumulator, int depth, int maxDepth, CancellationToken cancellationToken)
     {
-        // Recursion stops once depth exceeds the limit or cancellation is requested; both end
-        // silently without throwing.
-        if (depth > maxDepth || cancellationToken.IsCancellationRequested) return;
+        // Recursion stops silently once depth exceeds the limit; cancellation throws to the caller.
+        cancellationToken.ThrowIfCancellationRequested();
+        if (depth > maxDepth) return;
 
         var rpcRequestPayload = new
         {
@@ -274,8 +274,7 @@ public sealed class KodiVfsBridge : IDisposable
 
             foreach (var item in filesArray.EnumerateArray())
             {
-                // Cancellation here throws, but the catch below swallows it, so the crawl returns
-                // whatever was gathered so far.
+                // Cancellation here throws past the catch below, so the caller sees it.
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // An item with no "filetype" is treated as a file.
@@ -313,7 +312,7 @@ public sealed class KodiVfsBridge : IDisposable
                 }
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // A failure in one directory is logged at debug level and only stops that directory;
             // items already added to the accumulator remain.

@@ -1683,16 +1683,18 @@ public static class DashboardPage
                     return nameA.localeCompare(nameB, undefined, { sensitivity: 'base', numeric: true });
                   })
                 : [];
+              return true;
             }
           } catch (err) {
             console.error('Failed to load sources:', err);
           }
+          return false;
         },
 
         async syncKodiSources() {
           this.syncingKodi = true;
           try {
-            await this.loadSources();
+            if (!(await this.loadSources())) throw new Error('sources could not be loaded');
             this.showToast('Sources synced from Kodi');
           } catch (e) {
             this.showToast('Failed to sync sources: ' + e, false);
@@ -1776,18 +1778,23 @@ public static class DashboardPage
             return;
           }
           const exportEdl = this.quickScan.exportEdl;
+          let failed = 0;
           for (const src of enabled) {
             try {
-              await fetch('/api/scan', {
+              const res = await fetch('/api/scan', {
                 method: 'POST',
                 headers: { 'Content-Type': 'application/json' },
                 body: JSON.stringify({ path: src.path, exportEdl })
               });
+              if (!res.ok) failed++;
             } catch (e) {
               console.error(e);
+              failed++;
             }
           }
-          this.showToast(`Enqueued ${enabled.length} source(s) for scanning`);
+          this.showToast(failed
+            ? `Failed to enqueue ${failed} of ${enabled.length} source(s)`
+            : `Enqueued ${enabled.length} source(s) for scanning`, !failed);
           this.updateStatus();
         },
 
