@@ -18,10 +18,8 @@ public class Program
         builder.Services.AddSystemd();
         builder.Services.AddWindowsService();
 
-        var dataDir = Environment.GetEnvironmentVariable("NORVENOR_DATA_DIR")
-                   ?? null;
-        var ffmpegPath = Environment.GetEnvironmentVariable("NORVENOR_FFMPEG_PATH")
-                     ?? null;
+        var dataDir = Environment.GetEnvironmentVariable("NORVENOR_DATA_DIR");
+        var ffmpegPath = Environment.GetEnvironmentVariable("NORVENOR_FFMPEG_PATH");
         var port = 8037;
 
         for (int i = 0; i < args.Length; i++)
@@ -382,15 +380,15 @@ public class Program
         {
             var maxLines = lines ?? 100;
             maxLines = Math.Clamp(maxLines, 1, 1000);
-            var recalLines = loggerProvider.ReadRecentLines(maxLines);
+            var recentLines = loggerProvider.ReadRecentLines(maxLines);
 
             if (raw == true)
             {
-                return Results.Text(string.Join(Environment.NewLine, recalLines), "text/plain; charset=utf-8");
+                return Results.Text(string.Join(Environment.NewLine, recentLines), "text/plain; charset=utf-8");
             }
             else
             {
-                return Results.Ok(new ServerLogsResponse(recalLines, recalLines.Count, loggerProvider.LogPath));
+                return Results.Ok(new ServerLogsResponse(recentLines, recentLines.Count, loggerProvider.LogPath));
             }
         });
 
