@@ -188,28 +188,22 @@ public sealed class KodiVfsBridge : IDisposable
         {
             jsonrpc = "2.0",
             method = "VideoLibrary.GetEpisodes",
-            @params_ = new
+            @params = new
             {
                 properties = new[] { "file", "showtitle", "season", "episode", "title" },
                 filter = new
                 {
                     field = "path",
-                    @operator_ = "startswith",
+                    @operator = "startswith",
                     value = normalizedPath
                 }
             },
             id = 1
         };
 
-        var rpcJson = JsonSerializer.Serialize(rpcRequestPayload);
-        // The anonymous type cannot declare members named "params" or "operator" as written, so
-        // they are serialized as "params_" and "operator_" and renamed in the JSON text; dropping
-        // either Replace sends keys the JSON-RPC server does not recognize.
-        rpcJson = rpcJson.Replace("\"params_\":", "\"params\":").Replace("\"operator_\":", "\"operator\":");
-
         try
         {
-            using var response = await SendJsonRpcStringAsync(rpcJson, cancellationToken).ConfigureAwait(false);
+            using var response = await SendJsonRpcAsync(rpcRequestPayload, cancellationToken).ConfigureAwait(false);
             if (response != null && response.RootElement.TryGetProperty("result", out var resultElement) &&
                 resultElement.TryGetProperty("episodes", out var episodesArray))
             {
@@ -251,7 +245,7 @@ public sealed class KodiVfsBridge : IDisposable
         {
             jsonrpc = "2.0",
             method = "Files.GetDirectory",
-            @params_ = new
+            @params = new
             {
                 directory = directoryPath,
                 media = "video",
@@ -260,12 +254,9 @@ public sealed class KodiVfsBridge : IDisposable
             id = 1
         };
 
-        var rpcJson = JsonSerializer.Serialize(rpcRequestPayload);
-        rpcJson = rpcJson.Replace("\"params_\":", "\"params\":");
-
         try
         {
-            using var response = await SendJsonRpcStringAsync(rpcJson, cancellationToken).ConfigureAwait(false);
+            using var response = await SendJsonRpcAsync(rpcRequestPayload, cancellationToken).ConfigureAwait(false);
             if (response == null || !response.RootElement.TryGetProperty("result", out var resultElement) ||
                 !resultElement.TryGetProperty("files", out var filesArray))
             {
@@ -422,17 +413,16 @@ public sealed class KodiVfsBridge : IDisposable
         {
             jsonrpc = "2.0",
             method = "Files.GetSources",
-            @params_ = new
+            @params = new
             {
                 media = "video"
             },
             id = 1
         };
-        var rpcJson = JsonSerializer.Serialize(rpcRequestPayload).Replace("\"params_\":", "\"params\":");
 
         try
         {
-            using var response = await SendJsonRpcStringAsync(rpcJson, cancellationToken).ConfigureAwait(false);
+            using var response = await SendJsonRpcAsync(rpcRequestPayload, cancellationToken).ConfigureAwait(false);
             if (response != null && response.RootElement.TryGetProperty("result", out var resultElement) &&
                 resultElement.TryGetProperty("sources", out var sourcesArray))
             {
@@ -621,16 +611,15 @@ public sealed class KodiVfsBridge : IDisposable
             {
                 jsonrpc = "2.0",
                 method = "VideoLibrary.GetTVShows",
-                @params_ = new
+                @params = new
                 {
                     properties = new[] { "file" }
                 },
                 id = 1
             };
-            var tvJson = JsonSerializer.Serialize(tvRequest).Replace("\"params_\":", "\"params\":");
             // Each response is disposed before the next request so only one document is held at a
             // time.
-            using (var tvResp = await SendJsonRpcStringAsync(tvJson, cancellationToken).ConfigureAwait(false))
+            using (var tvResp = await SendJsonRpcAsync(tvRequest, cancellationToken).ConfigureAwait(false))
             {
                 if (tvResp != null && tvResp.RootElement.TryGetProperty("result", out var resultElement) &&
                     resultElement.TryGetProperty("tvshows", out var tvArray))
@@ -654,14 +643,13 @@ public sealed class KodiVfsBridge : IDisposable
             {
                 jsonrpc = "2.0",
                 method = "VideoLibrary.GetMovies",
-                @params_ = new
+                @params = new
                 {
                     properties = new[] { "file" }
                 },
                 id = 2
             };
-            var movieJson = JsonSerializer.Serialize(movieRequest).Replace("\"params_\":", "\"params\":");
-            using (var movieResp = await SendJsonRpcStringAsync(movieJson, cancellationToken).ConfigureAwait(false))
+            using (var movieResp = await SendJsonRpcAsync(movieRequest, cancellationToken).ConfigureAwait(false))
             {
                 if (movieResp != null && movieResp.RootElement.TryGetProperty("result", out var moviesElement) &&
                     moviesElement.TryGetProperty("movies", out var moviesArray))
